@@ -1,5 +1,7 @@
 using System;
 using System.IO.Compression;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Net.Http;
 using System.Runtime.Serialization.Json;
 using MihomoLauncher.Models;
@@ -26,5 +28,18 @@ namespace MihomoLauncher.Services
     {
         public string Version { get; set; }
         public string ZipUrl { get; set; }
+    }
+
+    public static class UpdateService
+    {
+        public static Task<UpdateCheckResult> CheckAsync(CancellationToken ct) => throw new NotImplementedException();
+
+        public static Task<MihomoSource> ResolveMihomoSourceAsync(CancellationToken ct) => throw new NotImplementedException();
+
+        public static Task UpdateMihomoAsync(AppConfig cfg, string version, string zipUrl, Action<int> percent, CancellationToken ct) => throw new NotImplementedException();
+
+        public static Task UpdateGeoAsync(string version, Action<int> percent, CancellationToken ct) => throw new NotImplementedException();
+
+        public static Task StartAppUpdateAsync(Action<string> status, Action<int> percent, CancellationToken ct) => throw new NotImplementedException();
     }
 }

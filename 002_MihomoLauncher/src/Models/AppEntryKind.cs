@@ -1,0 +1,8 @@
+namespace MihomoLauncher.Models
+{
+    public enum AppEntryKind
+    {
+        Program,
+        Link,
+    }
+}
