@@ -1154,10 +1154,7 @@ namespace MihomoLauncher.Views
 
         private static string ResolveCheckUrl(AppEntry app)
         {
-            if (app == null) return "";
-            if (!string.IsNullOrWhiteSpace(app.CheckUrl)) return app.CheckUrl.Trim();
-            if (IsUrl(app.Path)) return app.Path.Trim();
-            return ExtractUrl(app.Arguments);
+            return MihomoConfigBuilder.ResolveCheckUrl(app);
         }
 
         private static bool IsUrl(string s)
