@@ -194,6 +194,18 @@ public static class AppConfigStore
         File.Move(tmp, ConfigPath);
     }
 
+    /// <summary>Глубокая копия через XmlSerializer — так же конфиг пишется на диск.</summary>
+    public static T Clone<T>(T value)
+    {
+        var ser = new XmlSerializer(typeof(T));
+        using (var ms = new MemoryStream())
+        {
+            ser.Serialize(ms, value);
+            ms.Position = 0;
+            return (T)ser.Deserialize(ms);
+        }
+    }
+
     public static string CopyIconToStore(string sourcePath)
     {
         if (string.IsNullOrEmpty(sourcePath) || !File.Exists(sourcePath))

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using MihomoLauncher.Models;
@@ -17,12 +16,6 @@ public static class ClashRuleService
     {
         "DOMAIN", "DOMAIN-SUFFIX", "DOMAIN-KEYWORD", "IP-CIDR", "IP-CIDR6", "PROCESS-NAME",
     };
-
-    static ClashRuleService()
-    {
-        // raw.githubusercontent.com требует TLS 1.2, а .NET Framework по умолчанию может его не включать.
-        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-    }
 
     /// <summary>Пора ли обновить список сайта: он пуст или скачан больше 48 часов назад (только у сайтов из шаблона).</summary>
     public static bool ShouldRefresh(RuleSite site)

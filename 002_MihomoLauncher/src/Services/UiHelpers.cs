@@ -21,6 +21,15 @@ namespace MihomoLauncher.Services
                 window.Top = Math.Max(area.Top, area.Bottom - height);
         }
 
+        /// <summary>Сбросить прежнюю высоту и подогнать её под содержимое заново.</summary>
+        public static void RefitHeight(Window window)
+        {
+            window.SizeToContent = SizeToContent.Height;
+            window.Dispatcher.BeginInvoke(
+                new Action(() => FitHeightToContent(window)),
+                System.Windows.Threading.DispatcherPriority.Background);
+        }
+
         /// <summary>Последняя колонка GridView занимает оставшуюся ширину списка.</summary>
         public static void FillLastGridColumn(ListView list)
         {

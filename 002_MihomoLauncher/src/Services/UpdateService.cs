@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net.Http;
@@ -37,11 +36,6 @@ namespace MihomoLauncher.Services
 
     public static class UpdateService
     {
-        static UpdateService()
-        {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; // GitHub требует TLS 1.2
-        }
-
         // База геолокации, которую читает GeoIpService; её версия — рядом, в GeoLite2-City.version.
         private static string GeoPath => Path.Combine(VersionInfo.DataUserDir, "maxmind", "GeoLite2-City.mmdb");
         private static string GeoVersionPath => Path.ChangeExtension(GeoPath, ".version");

@@ -19,7 +19,6 @@ namespace MihomoLauncher.Views
         private readonly ObservableCollection<RuleProgram> _programs;
         private readonly ObservableCollection<RuleSite> _sites;
         private string _iconPath;
-        private bool _loaded;
 
         public AppEntry Result { get; private set; }
 
@@ -30,7 +29,7 @@ namespace MihomoLauncher.Views
             Bar.Title = Title;
 
             /* Новая запись получает новый Id, при изменении Id сохраняется. */
-            _copy = entry == null ? new AppEntry() : CopyOf(entry);
+            _copy = entry == null ? new AppEntry() : AppConfigStore.Clone(entry);
             _programs = new ObservableCollection<RuleProgram>(_copy.Programs);
             _sites = new ObservableCollection<RuleSite>(_copy.Sites);
             _iconPath = _copy.IconPath ?? "";
@@ -58,69 +57,15 @@ namespace MihomoLauncher.Views
             if (PnlSlots.Children.Count == 0)
                 PnlSlotsSection.Visibility = Visibility.Collapsed;
 
-            _programs.CollectionChanged += (s, e) => RefitHeight();
-            _sites.CollectionChanged += (s, e) => RefitHeight();
+            _programs.CollectionChanged += (s, e) => UiHelpers.RefitHeight(this);
+            _sites.CollectionChanged += (s, e) => UiHelpers.RefitHeight(this);
 
             /* Подгоняем высоту под содержимое после загрузки окна. */
             Loaded += (s, e) =>
             {
                 UiHelpers.FitHeightToContent(this);
-                _loaded = true;
                 TxtName.Focus();
             };
-        }
-
-        /// <summary>Копия записи вместе со списками; старые поля переносятся как есть.</summary>
-        private static AppEntry CopyOf(AppEntry e)
-        {
-            return new AppEntry
-            {
-                Id = e.Id,
-                Name = e.Name,
-                RequiresVpn = e.RequiresVpn,
-                KillSwitch = e.KillSwitch,
-                CheckUrl = e.CheckUrl,
-                IconPath = e.IconPath,
-                Programs = (e.Programs ?? new List<RuleProgram>()).Select(p => new RuleProgram
-                {
-                    Name = p.Name,
-                    Path = p.Path,
-                    Arguments = p.Arguments,
-                    Aumid = p.Aumid,
-                    Launch = p.Launch,
-                }).ToList(),
-                Sites = (e.Sites ?? new List<RuleSite>()).Select(s => new RuleSite
-                {
-                    Url = s.Url,
-                    ClashRuleUrl = s.ClashRuleUrl,
-                    RuleItems = new List<string>(s.RuleItems ?? new List<string>()),
-                    RuleFetchedUtc = s.RuleFetchedUtc,
-                    Launch = s.Launch,
-                }).ToList(),
-                DisabledVpnSlotIds = new List<string>(e.DisabledVpnSlotIds ?? new List<string>()),
-                ForcedVpnSlotId = e.ForcedVpnSlotId,
-                ForceConnect = e.ForceConnect,
-                Path = e.Path,
-                Arguments = e.Arguments,
-                Aumid = e.Aumid,
-                ClashRuleUrl = e.ClashRuleUrl,
-                RuleItems = new List<string>(e.RuleItems ?? new List<string>()),
-                RuleFetchedUtc = e.RuleFetchedUtc,
-                Kind = e.Kind,
-                LegacyIsUrl = e.LegacyIsUrl,
-            };
-        }
-
-        private void RefitHeight()
-        {
-            if (!_loaded)
-                return;
-
-            /* Сбрасываем прежнюю высоту и подгоняем её заново. */
-            SizeToContent = SizeToContent.Height;
-            Dispatcher.BeginInvoke(
-                new Action(() => UiHelpers.FitHeightToContent(this)),
-                System.Windows.Threading.DispatcherPriority.Background);
         }
 
         private void OnBrowseIcon(object sender, RoutedEventArgs e)

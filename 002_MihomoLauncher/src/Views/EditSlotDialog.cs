@@ -55,11 +55,7 @@ namespace MihomoLauncher.Views
             if (!_loaded)
                 return;
 
-            /* Сбрасываем прежнюю высоту и подгоняем её заново. */
-            SizeToContent = SizeToContent.Height;
-            Dispatcher.BeginInvoke(
-                new Action(() => UiHelpers.FitHeightToContent(this)),
-                System.Windows.Threading.DispatcherPriority.Background);
+            UiHelpers.RefitHeight(this);
         }
 
         private VpnSlotKind SelectedKind

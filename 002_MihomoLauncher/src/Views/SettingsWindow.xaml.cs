@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using System.Xml.Serialization;
 using Microsoft.Win32;
 using MihomoLauncher.Models;
 using MihomoLauncher.Services;
@@ -21,7 +20,7 @@ namespace MihomoLauncher.Views
         public SettingsWindow(AppConfig config)
         {
             InitializeComponent();
-            _edited = Copy(config);
+            _edited = AppConfigStore.Clone(config);
 
             TxtExe.Text = _edited.MihomoExePath ?? "";
             TxtWorkDir.Text = _edited.MihomoWorkDir ?? "";
@@ -42,18 +41,6 @@ namespace MihomoLauncher.Views
 
             RefreshSlots(-1);
             RefreshRules(-1);
-        }
-
-        /// <summary>Глубокая копия через XmlSerializer (так же конфиг пишется на диск).</summary>
-        private static AppConfig Copy(AppConfig config)
-        {
-            var ser = new XmlSerializer(typeof(AppConfig));
-            using (var ms = new MemoryStream())
-            {
-                ser.Serialize(ms, config);
-                ms.Position = 0;
-                return (AppConfig)ser.Deserialize(ms);
-            }
         }
 
         private static string KindName(VpnSlotKind kind)
