@@ -1157,21 +1157,6 @@ namespace MihomoLauncher.Views
             return MihomoConfigBuilder.ResolveCheckUrl(app);
         }
 
-        private static bool IsUrl(string s)
-        {
-            return !string.IsNullOrEmpty(s) &&
-                   (s.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
-                    s.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
-        }
-
-        private static string ExtractUrl(string text)
-        {
-            if (string.IsNullOrWhiteSpace(text)) return "";
-            foreach (var part in text.Split(new[] { ' ', '\t', '"' }, StringSplitOptions.RemoveEmptyEntries))
-                if (IsUrl(part)) return part;
-            return "";
-        }
-
         private static string HostOf(string url)
         {
             if (string.IsNullOrWhiteSpace(url)) return "";
