@@ -747,14 +747,14 @@ namespace MihomoLauncher.Views
                 var slot = variants[slotIndex];
                 ConnectingDetail.Text = $"Подключаю вариант {slotIndex + 1} из {variants.Count}: {slot.Name}";
 
-                var parsed = ProxyParsers.Parse(slot, slotIndex + 1);
+                int slotNum = (_config.VpnSlots?.IndexOf(slot) ?? -1) + 1;
+                var parsed = ProxyParsers.Parse(slot, slotNum);
                 if (!parsed.Ok)
                 {
                     StatusFoot.Text = $"Вариант «{slot.Name}» пропущен: {parsed.Error}";
                     continue;
                 }
 
-                int slotNum = (_config.VpnSlots?.IndexOf(slot) ?? -1) + 1;
                 _proxySlot[parsed.ProxyName] = new ProxySlotInfo { Number = slotNum, Name = slot.Name, Server = parsed.Server };
                 _parsedProxy[parsed.ProxyName] = parsed;
                 var mustTest = pending.Where(a =>
@@ -1234,12 +1234,12 @@ namespace MihomoLauncher.Views
                     SetUpdateDetail("Скачиваю mihomo " + src.Version + "…");
                     await UpdateService.UpdateMihomoAsync(_config, src.Version, src.ZipUrl,
                         p => SetUpdateDetail("Скачиваю mihomo " + src.Version + "… " + p + "%"), ct).ConfigureAwait(true);
-                    _mihomo = new MihomoController(_config); // путь к исполняемому файлу мог измениться
                     TitleBarMain.Title = MihomoLauncher.Services.VersionInfo.TitleCaption;
                 }
 
                 SetUpdateDetail("Настраиваю автозапуск движка…");
                 MihomoSetup.EnsureSecret(_config);
+                _mihomo = new MihomoController(_config); // путь к исполняемому файлу и секрет могли измениться
                 AppConfigStore.Save(_config);
                 try { _mihomo.WriteConfig(MihomoConfigBuilder.BuildArmed(_config)); } catch { }
 
