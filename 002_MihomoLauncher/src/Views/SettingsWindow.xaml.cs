@@ -170,6 +170,7 @@ namespace MihomoLauncher.Views
             ReadMihomoFields();
             MihomoSetup.EnsureSecret(_edited);
             TxtSecret.Text = _edited.MihomoSecret;
+            try { new MihomoController(_edited).WriteConfig(MihomoConfigBuilder.BuildArmed(_edited)); } catch { }
 
             string err;
             if (MihomoSetup.InstallElevated(_edited, out err))
