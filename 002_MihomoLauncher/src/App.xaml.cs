@@ -26,12 +26,14 @@ namespace MihomoLauncher
 
             if (UpdateApplier.IsUpdaterMode(e.Args))
             {
+                ShutdownMode = ShutdownMode.OnMainWindowClose;
                 new UpdaterWindow(UpdateApplier.Parse(e.Args)).Show();
                 return;
             }
 
             if (e.Args.Any(a => string.Equals(a, "--uninstall", StringComparison.OrdinalIgnoreCase)))
             {
+                ShutdownMode = ShutdownMode.OnMainWindowClose;
                 new UninstallWindow().Show();
                 return;
             }
