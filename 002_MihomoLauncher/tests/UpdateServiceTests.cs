@@ -51,7 +51,7 @@ namespace MihomoLauncher.Tests
         {
             string release = "{\"tag_name\":\"v1.19.9\",\"assets\":[" +
                 "{\"name\":\"mihomo-windows-amd64-compatible-v1.19.9.zip\",\"browser_download_url\":\"http://x/compatible.zip\"}," +
-                "{\"name\":\"mihomo-windows-amd64-v1.19.9.zip\",\"browser_download_url\":\"http://x/amd64.zip\",\"size\":1}]}";
+                "{\"name\":\"mihomo-windows-amd64-v1.19.9.zip\",\"browser_download_url\":\"http://x/amd64.zip\",\"size\":1,\"digest\":\"sha256:ab12\"}]}";
             using (var server = new TestServer(r =>
                 r.Path == "/github" ? (200, TestServer.Text(release)) :
                 r.Path == "/manifest" ? (200, TestServer.Text(Manifest("1.0.0"))) : (404, null)))
@@ -65,6 +65,7 @@ namespace MihomoLauncher.Tests
 
                 Assert.Equal("v1.19.9", github.Version);
                 Assert.Equal("http://x/amd64.zip", github.ZipUrl);
+                Assert.Equal("sha256:ab12", github.Digest);
                 Assert.Equal("v1.0.0-m", fallback.Version);
                 Assert.Equal("http://127.0.0.1:1/m.zip", fallback.ZipUrl);
                 Assert.Null(none);
@@ -85,8 +86,15 @@ namespace MihomoLauncher.Tests
             cfg.MihomoExePath = Path.Combine(_temp, "engine", "mihomo.exe");
             AppConfigStore.Save(cfg);
             int last = -1;
+            string digest;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                digest = "sha256:" + BitConverter.ToString(sha.ComputeHash(zipBytes)).Replace("-", "").ToLowerInvariant();
             using (var server = new TestServer(r => (200, zipBytes)))
-                await UpdateService.UpdateMihomoAsync(cfg, "v1.19.9", server.Url + "m.zip", p => last = p, CancellationToken.None);
+            {
+                await Assert.ThrowsAnyAsync<Exception>(() => UpdateService.UpdateMihomoAsync(cfg, "v1.19.9", server.Url + "m.zip", "sha256:" + new string('0', 64), null, CancellationToken.None));
+                Assert.False(File.Exists(cfg.MihomoExePath));
+                await UpdateService.UpdateMihomoAsync(cfg, "v1.19.9", server.Url + "m.zip", digest, p => last = p, CancellationToken.None);
+            }
 
             Assert.Equal("engine", File.ReadAllText(cfg.MihomoExePath));
             Assert.Equal(100, last);
@@ -99,7 +107,7 @@ namespace MihomoLauncher.Tests
             var cfg = new AppConfig { MihomoExePath = Path.Combine(_temp, "mihomo.exe") };
             string url = "http://127.0.0.1:" + TestServer.FreePort() + "/m.zip";
 
-            var ex = await Assert.ThrowsAnyAsync<Exception>(() => UpdateService.UpdateMihomoAsync(cfg, "v2", url, null, CancellationToken.None));
+            var ex = await Assert.ThrowsAnyAsync<Exception>(() => UpdateService.UpdateMihomoAsync(cfg, "v2", url, null, null, CancellationToken.None));
 
             Assert.StartsWith("Не удалось установить mihomo v2", ex.Message);
             Assert.False(File.Exists(cfg.MihomoExePath));

@@ -60,8 +60,9 @@ public static class AppConfigStore
         }
     }
 
-    public static void SetConfigPath(string newPath)
+    public static bool SetConfigPath(string newPath, out string error)
     {
+        error = "";
         var old = ConfigPath;
         newPath = (newPath ?? "").Trim();
         try
@@ -86,9 +87,12 @@ public static class AppConfigStore
                 && File.Exists(old) && !File.Exists(_configPathCache))
                 File.Copy(old, _configPathCache);
         }
-        catch
+        catch (Exception ex)
         {
+            error = ex.Message;
+            return false;
         }
+        return true;
     }
 
     public static string IconsDir => Path.Combine(DataUserDir, "icons");

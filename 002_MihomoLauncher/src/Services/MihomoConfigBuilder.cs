@@ -169,7 +169,7 @@ namespace MihomoLauncher.Services
 			sb.AppendLine("external-controller: " + api);
 			if (!string.IsNullOrEmpty(cfg.MihomoSecret))
 			{
-				sb.AppendLine("secret: \"" + cfg.MihomoSecret.Replace("\"", "\\\"") + "\"");
+				sb.AppendLine("secret: \"" + cfg.MihomoSecret.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
 			}
 			sb.AppendLine();
 

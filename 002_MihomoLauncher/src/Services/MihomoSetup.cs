@@ -9,7 +9,8 @@ namespace MihomoLauncher.Services
 	/// <summary>
 	/// Mihomo's TUN and strict network binding need elevation. We create a Scheduled Task once
 	/// (Run as administrator) so every normal MihomoLauncher start can run it without UAC and
-	/// without MihomoLauncher itself needing admin rights.
+	/// without MihomoLauncher itself needing admin rights. The task runs a copy of mihomo.exe in
+	/// Program Files; setup refreshes it, so a new engine needs setup again.
 	/// </summary>
 	public static class MihomoSetup
 	{
@@ -123,6 +124,10 @@ namespace MihomoLauncher.Services
 				string workDir = AppConfigStore.ResolveMihomoWorkDir(cfg);
 				Directory.CreateDirectory(workDir);
 
+				// The task runs as SYSTEM, so it runs a copy in Program Files, which only administrators
+				// can change: the exe at the configured path is writable by the user's own processes.
+				string engine = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "MihomoLauncher", Path.GetFileName(exe));
+
 				// Build the task from an XML file so arguments/paths with spaces stay well-formed.
 				string taskXml = Path.Combine(Path.GetTempPath(), "mihomolauncher_mihomo_task.xml");
 				string xml =
@@ -141,17 +146,19 @@ namespace MihomoLauncher.Services
 					"    <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>\r\n" +
 					"    <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>\r\n" +
 					"  </Settings>\r\n" +
-					"  <Actions Context=\"Author\"><Exec><Command>" + XmlEscape(exe) + "</Command><Arguments>-d \"" + XmlEscape(workDir) + "\"</Arguments></Exec></Actions>\r\n" +
+					"  <Actions Context=\"Author\"><Exec><Command>" + XmlEscape(engine) + "</Command><Arguments>-d \"" + XmlEscape(workDir) + "\"</Arguments></Exec></Actions>\r\n" +
 					"</Task>\r\n";
 				File.WriteAllText(taskXml, xml, System.Text.Encoding.Unicode);
 
-				// Small batch file for the elevated step: replace task + kill any instance first.
+				// Small batch file for the elevated step: kill any instance first, copy the exe, replace task.
 				string batch = Path.Combine(Path.GetTempPath(), "mihomolauncher_mihomo_setup.bat");
 				string cmd =
 					"@echo off\r\n" +
 					"schtasks /End /TN \"" + TaskName + "\" >nul 2>&1\r\n" +
 					"schtasks /Delete /TN \"" + TaskName + "\" /F >nul 2>&1\r\n" +
 					"taskkill /F /IM \"" + Path.GetFileName(exe) + "\" >nul 2>&1\r\n" +
+					"mkdir \"" + Path.GetDirectoryName(engine) + "\" >nul 2>&1\r\n" +
+					"copy /Y \"" + exe + "\" \"" + engine + "\" >nul\r\n" +
 					"schtasks /Create /TN \"" + TaskName + "\" /XML \"" + taskXml + "\" /F\r\n" +
 					"schtasks /Run /TN \"" + TaskName + "\"\r\n" +
 					"exit /b %errorlevel%\r\n";

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
 using MihomoLauncher.Models;
 
 namespace MihomoLauncher.Services
@@ -25,6 +26,7 @@ namespace MihomoLauncher.Services
         public string LocalGeo { get; set; }
         public string RemoteGeo { get; set; }
         public string MihomoZipUrl { get; set; }   // как скачать ядро
+        public string MihomoZipDigest { get; set; } // "sha256:…" архива из релиза GitHub; пусто — не известна
         public bool Any { get { return AppUpdate || MihomoUpdate || GeoUpdate; } }
     }
 
@@ -32,6 +34,7 @@ namespace MihomoLauncher.Services
     {
         public string Version { get; set; }
         public string ZipUrl { get; set; }
+        public string Digest { get; set; }
     }
 
     public static class UpdateService
@@ -64,6 +67,7 @@ namespace MihomoLauncher.Services
             {
                 r.RemoteMihomo = mihomo.Version;
                 r.MihomoZipUrl = mihomo.ZipUrl;
+                r.MihomoZipDigest = mihomo.Digest;
                 r.MihomoUpdate = r.LocalMihomo.Length > 0 && mihomo.Version != r.LocalMihomo;
             }
             return r;
@@ -77,7 +81,7 @@ namespace MihomoLauncher.Services
                 var release = await ReadJsonAsync<GitHubRelease>(Setting("mihomo"), ct).ConfigureAwait(false);
                 string asset = "mihomo-windows-amd64-" + release.TagName + ".zip";
                 var zip = release.Assets.First(a => a.Name == asset);
-                return new MihomoSource { Version = release.TagName, ZipUrl = zip.Url };
+                return new MihomoSource { Version = release.TagName, ZipUrl = zip.Url, Digest = zip.Digest };
             }
             catch (Exception ex)
             {
@@ -88,13 +92,18 @@ namespace MihomoLauncher.Services
             return new MihomoSource { Version = m.MihomoVersion, ZipUrl = m.MihomoZipUrl };
         }
 
-        public static async Task UpdateMihomoAsync(AppConfig cfg, string version, string zipUrl, Action<int> percent, CancellationToken ct)
+        public static async Task UpdateMihomoAsync(AppConfig cfg, string version, string zipUrl, string digest, Action<int> percent, CancellationToken ct)
         {
             string zip = Path.GetTempFileName();
             try
             {
                 using (var file = File.Create(zip))
                     await DownloadAsync(zipUrl, file, percent, ct).ConfigureAwait(false);
+                if (!string.IsNullOrEmpty(digest))
+                    using (var sha = SHA256.Create())
+                    using (var file = File.OpenRead(zip))
+                        if (!string.Equals(digest, "sha256:" + BitConverter.ToString(sha.ComputeHash(file)).Replace("-", ""), StringComparison.OrdinalIgnoreCase))
+                            throw new Exception("архив не совпадает с контрольной суммой релиза");
 
                 MihomoSetup.EndTask(); // остановить движок, иначе его exe занят
                 string exe = cfg.MihomoExePath.Trim();
@@ -252,6 +261,7 @@ namespace MihomoLauncher.Services
         {
             [DataMember(Name = "name")] public string Name { get; set; }
             [DataMember(Name = "browser_download_url")] public string Url { get; set; }
+            [DataMember(Name = "digest")] public string Digest { get; set; }
         }
     }
 }

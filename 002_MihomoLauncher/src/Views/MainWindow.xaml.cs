@@ -741,7 +741,7 @@ namespace MihomoLauncher.Views
             var enabledSlotIds = new HashSet<string>(variants.Select(s => s.Id));
             for (int slotIndex = 0; slotIndex < variants.Count; slotIndex++)
             {
-                if (ct.IsCancellationRequested) { SetState(UiState.Idle); return; }
+                if (ct.IsCancellationRequested) return;
                 if (pending.Count == 0) break;
 
                 var slot = variants[slotIndex];
@@ -781,7 +781,7 @@ namespace MihomoLauncher.Views
                 while (DateTime.UtcNow < nodeDeadline && !ct.IsCancellationRequested)
                 {
                     if (await _mihomo.IsNodeUpAsync(parsed.ProxyName, ct).ConfigureAwait(true)) { nodeUp = true; break; }
-                    try { await Task.Delay(500, ct).ConfigureAwait(true); } catch (OperationCanceledException) { SetState(UiState.Idle); return; }
+                    try { await Task.Delay(500, ct).ConfigureAwait(true); } catch (OperationCanceledException) { return; }
                 }
                 if (!nodeUp)
                 {
@@ -793,7 +793,7 @@ namespace MihomoLauncher.Views
                 var freeHere = mustTest.Where(a => EffectiveForcedSlot(a, enabledSlotIds) != slot.Id || !a.ForceConnect).ToList();
                 ConnectingDetail.Text = $"Проверяю сайты через «{slot.Name}»…";
                 var results = await ProbeAppsAsync(freeHere, null, ct).ConfigureAwait(true);
-                if (ct.IsCancellationRequested) { SetState(UiState.Idle); return; }
+                if (ct.IsCancellationRequested) return;
 
                 var workedHere = new List<AppEntry>(forcedHere);
                 foreach (var app in freeHere)
@@ -947,7 +947,7 @@ namespace MihomoLauncher.Views
             return "MihomoLauncher.exe";
         }
 
-        private void ApplyFinalConfig(List<ParsedProxy> usedProxies)
+        private async void ApplyFinalConfig(List<ParsedProxy> usedProxies)
         {
             var vpnApps = _config.Apps.Where(a => a.RequiresVpn).ToList();
             var liveProxyNames = new HashSet<string>(_assignment.Values);
@@ -956,7 +956,8 @@ namespace MihomoLauncher.Views
             try
             {
                 _mihomo.WriteConfig(MihomoConfigBuilder.Build(_config, survivors, rules));
-                _mihomo.ReloadAsync();
+                if (!await _mihomo.ReloadAsync().ConfigureAwait(true))
+                    StatusFoot.Text = "VPN-движок не принял новые настройки — нажмите «Подключиться» ещё раз.";
             }
             catch { }
             PublishVpnStatus();
@@ -1232,7 +1233,7 @@ namespace MihomoLauncher.Views
                         target = AppConfigStore.DefaultMihomoExeTarget;
                     _config.MihomoExePath = target;
                     SetUpdateDetail("Скачиваю mihomo " + src.Version + "…");
-                    await UpdateService.UpdateMihomoAsync(_config, src.Version, src.ZipUrl,
+                    await UpdateService.UpdateMihomoAsync(_config, src.Version, src.ZipUrl, src.Digest,
                         p => SetUpdateDetail("Скачиваю mihomo " + src.Version + "… " + p + "%"), ct).ConfigureAwait(true);
                     TitleBarMain.Title = MihomoLauncher.Services.VersionInfo.TitleCaption;
                 }
@@ -1264,6 +1265,7 @@ namespace MihomoLauncher.Views
         private void OnCancel(object sender, RoutedEventArgs e)
         {
             try { _checkCts?.Cancel(); } catch { }
+            ApplyFinalConfig(CurrentAssignedProxies()); // движок уходит с пробного варианта: остаются только уже найденные
             SetState(_hasChecked ? UiState.Done : UiState.Idle);
             StatusFoot.Text = "Остановлено вами.";
         }
@@ -1426,9 +1428,14 @@ namespace MihomoLauncher.Views
                 if (_update.MihomoUpdate)
                 {
                     ShowUpdateProgress("Обновляю VPN-движок", "Скачиваю mihomo…");
-                    await UpdateService.UpdateMihomoAsync(_config, _update.RemoteMihomo, _update.MihomoZipUrl,
+                    await UpdateService.UpdateMihomoAsync(_config, _update.RemoteMihomo, _update.MihomoZipUrl, _update.MihomoZipDigest,
                         pct => { SetUpdatePercent(pct); SetUpdateDetail("Скачиваю mihomo… " + pct + "%"); },
                         CancellationToken.None).ConfigureAwait(true);
+                    // Задача запускает копию движка в Program Files — новую туда кладёт только настройка с правами администратора.
+                    SetUpdateDetail("Настраиваю автозапуск движка…");
+                    string err;
+                    if (!MihomoSetup.InstallElevated(_config, out err))
+                        throw new Exception("Движок скачан, но настройка не завершилась: " + err);
                     try
                     {
                         if (await EnsureMihomoRunningAsync(CancellationToken.None).ConfigureAwait(true))

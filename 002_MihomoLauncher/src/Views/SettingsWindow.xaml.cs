@@ -247,8 +247,14 @@ namespace MihomoLauncher.Views
             }
 
             var configPath = (TxtConfigPath.Text ?? "").Trim();
-            if (!string.Equals(configPath, AppConfigStore.ConfigPath, StringComparison.OrdinalIgnoreCase))
-                AppConfigStore.SetConfigPath(configPath);
+            string err;
+            if (!string.Equals(configPath, AppConfigStore.ConfigPath, StringComparison.OrdinalIgnoreCase)
+                && !AppConfigStore.SetConfigPath(configPath, out err))
+            {
+                Tabs.SelectedItem = TabMihomo;
+                await OverlayDialog.MessageAsync(this, "Не удалось перенести настройки", err);
+                return;
+            }
 
             Result = _edited;
             DialogResult = true;

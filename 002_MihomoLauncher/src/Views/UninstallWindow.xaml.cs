@@ -129,9 +129,12 @@ namespace MihomoLauncher.Views
             catch (Exception ex)
             {
                 Log.Error("UninstallWindow", ex);
+                foreach (var step in _steps)
+                    if (step.Glyph == "…") step.Fail(ex.Message);
+                DoneText.Text = "Удаление не завершено: " + ex.Message;
             }
 
-            Bar.Value = 100;
+            if (done == total) Bar.Value = 100;
             _done = true;
             DonePanel.Visibility = Visibility.Visible;
             BtnClose.IsEnabled = true;
