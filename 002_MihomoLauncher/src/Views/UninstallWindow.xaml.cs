@@ -134,7 +134,6 @@ namespace MihomoLauncher.Views
                 DoneText.Text = "Удаление не завершено: " + ex.Message;
             }
 
-            if (done == total) Bar.Value = 100;
             _done = true;
             DonePanel.Visibility = Visibility.Visible;
             BtnClose.IsEnabled = true;
