@@ -17,42 +17,42 @@ public static class AppLauncher
 
         var programs = rule.Programs ?? new List<RuleProgram>();
         var sites = rule.Sites ?? new List<RuleSite>();
-        var prData = new List<RuleProgram>();
+        var validPrograms = new List<RuleProgram>();
         foreach (var p in programs)
-            if (p != null) prData.Add(p);
-        var siData = new List<RuleSite>();
+            if (p != null) validPrograms.Add(p);
+        var validSites = new List<RuleSite>();
         foreach (var s in sites)
-            if (s != null && !string.IsNullOrWhiteSpace(s.Url)) siData.Add(s);
+            if (s != null && !string.IsNullOrWhiteSpace(s.Url)) validSites.Add(s);
 
-        var toPr = new List<RuleProgram>();
-        foreach (var p in prData)
-            if (p.Launch) toPr.Add(p);
-        var toSi = new List<RuleSite>();
-        foreach (var s in siData)
-            if (s.Launch) toSi.Add(s);
+        var programsToLaunch = new List<RuleProgram>();
+        foreach (var p in validPrograms)
+            if (p.Launch) programsToLaunch.Add(p);
+        var sitesToLaunch = new List<RuleSite>();
+        foreach (var s in validSites)
+            if (s.Launch) sitesToLaunch.Add(s);
 
         // Обратная совместимость: если ничего не отмечено, запускаем все программы, а если их нет — все сайты.
-        if (toPr.Count == 0 && toSi.Count == 0)
+        if (programsToLaunch.Count == 0 && sitesToLaunch.Count == 0)
         {
-            if (prData.Count > 0)
-                toPr = prData;
+            if (validPrograms.Count > 0)
+                programsToLaunch = validPrograms;
             else
-                toSi = siData;
+                sitesToLaunch = validSites;
         }
 
-        if (toPr.Count == 0 && toSi.Count == 0)
+        if (programsToLaunch.Count == 0 && sitesToLaunch.Count == 0)
             return (false, "В правиле нет ни программы, ни сайта для запуска.");
 
         var errors = new List<string>();
         var anyOk = false;
-        foreach (var prog in toPr)
+        foreach (var prog in programsToLaunch)
         {
             var (ok, err) = LaunchProgram(prog);
             if (ok) anyOk = true;
             else errors.Add(err);
         }
 
-        foreach (var site in toSi)
+        foreach (var site in sitesToLaunch)
         {
             var (ok, err) = OpenUrl(site.Url);
             if (ok) anyOk = true;

@@ -18,7 +18,7 @@ namespace MihomoLauncher.Services
             for (int attempt = 0; attempt < 10; attempt++)
             {
                 bool left = false;
-                foreach (var p in Safe("MihomoLauncher"))
+                foreach (var p in SafeGetProcesses("MihomoLauncher"))
                 {
                     if (p.Id == me) { p.Dispose(); continue; }
                     any = true; left = true;
@@ -39,7 +39,7 @@ namespace MihomoLauncher.Services
             {
                 bool left = false;
                 foreach (var name in new[] { "mihomo-windows-amd64", "mihomo" })
-                    foreach (var p in Safe(name))
+                    foreach (var p in SafeGetProcesses(name))
                     {
                         any = true; left = true;
                         try { p.Kill(); } catch { }
@@ -122,7 +122,7 @@ namespace MihomoLauncher.Services
             catch (Exception ex) { Log.Error("uninstall.schtasks", ex); }
         }
 
-        private static Process[] Safe(string name)
+        private static Process[] SafeGetProcesses(string name)
         {
             try { return Process.GetProcessesByName(name); }
             catch { return Array.Empty<Process>(); }

@@ -471,10 +471,10 @@ namespace MihomoLauncher.Views
                         Foreground = direct ? Theme.AccentGrey : Theme.AccentGreen
                     });
 
-                    string goSlot;
+                    string proxyName;
                     string geoText;
-                    if (entry.RequiresVpn && _assignment.TryGetValue(entry.Id, out goSlot)
-                        && _proxyGeo.TryGetValue(goSlot, out geoText)
+                    if (entry.RequiresVpn && _assignment.TryGetValue(entry.Id, out proxyName)
+                        && _proxyGeo.TryGetValue(proxyName, out geoText)
                         && !string.IsNullOrEmpty(geoText))
                     {
                         stack.Children.Add(new TextBlock
@@ -707,8 +707,8 @@ namespace MihomoLauncher.Views
             SetState(UiState.Checking);
             _hasChecked = true;
 
-            var enabled = (_config.Apps ?? new List<AppEntry>()).Where(a => a.RequiresVpn).ToList();
-            if (enabled.Count == 0)
+            var vpnApps = (_config.Apps ?? new List<AppEntry>()).Where(a => a.RequiresVpn).ToList();
+            if (vpnApps.Count == 0)
             {
                 await ArmKillSwitchAsync(ct).ConfigureAwait(true);
                 SetState(UiState.Done);
@@ -735,9 +735,9 @@ namespace MihomoLauncher.Views
                 return;
             }
 
-            var pending = new List<AppEntry>(enabled);
+            var pending = new List<AppEntry>(vpnApps);
             var allProxies = new List<ParsedProxy>();
-            string laurPath = LauncherProcessName();
+            string launcherProcess = LauncherProcessName();
             var enabledSlotIds = new HashSet<string>(variants.Select(s => s.Id));
             for (int slotIndex = 0; slotIndex < variants.Count; slotIndex++)
             {
@@ -767,8 +767,8 @@ namespace MihomoLauncher.Views
                 if (mustTest.Count == 0) continue;
 
                 var testProxies = new List<ParsedProxy>(allProxies) { parsed };
-                var rules = BuildVpnRules(enabled, _assignment, mustTest, parsed.ProxyName);
-                rules.Insert(0, new RuleDef("PROCESS-NAME", laurPath, parsed.ProxyName));
+                var rules = BuildVpnRules(vpnApps, _assignment, mustTest, parsed.ProxyName);
+                rules.Insert(0, new RuleDef("PROCESS-NAME", launcherProcess, parsed.ProxyName));
                 _mihomo.WriteConfig(MihomoConfigBuilder.Build(_config, testProxies, rules));
                 if (!await _mihomo.ReloadAsync(ct).ConfigureAwait(true))
                 {
@@ -831,12 +831,12 @@ namespace MihomoLauncher.Views
                 }).ToList();
 
                 bool changed = false;
-                foreach (var siteKey in keys)
+                foreach (var proxyName in keys)
                 {
-                    if (_proxyGeo.ContainsKey(siteKey)) continue;
-                    var geo = await GeoIpService.LookupHostAsync(_proxySlot[siteKey].Server).ConfigureAwait(true);
+                    if (_proxyGeo.ContainsKey(proxyName)) continue;
+                    var geo = await GeoIpService.LookupHostAsync(_proxySlot[proxyName].Server).ConfigureAwait(true);
                     string text = geo?.Display ?? "";
-                    if (!string.IsNullOrEmpty(text)) { _proxyGeo[siteKey] = text; changed = true; }
+                    if (!string.IsNullOrEmpty(text)) { _proxyGeo[proxyName] = text; changed = true; }
                 }
                 if (changed) RebuildTiles();
             }
@@ -1063,7 +1063,7 @@ namespace MihomoLauncher.Views
 
             var vpnApps = _config.Apps.Where(a => a.RequiresVpn).ToList();
             var enabledSlotIds = new HashSet<string>(variants.Select(s => s.Id));
-            string laurPath = LauncherProcessName();
+            string launcherProcess = LauncherProcessName();
             string forcedId = EffectiveForcedSlot(entry, enabledSlotIds);
             var slotsToTry = string.IsNullOrEmpty(forcedId)
                 ? variants.Where(s => !(entry.DisabledVpnSlotIds?.Contains(s.Id) ?? false)).ToList()
@@ -1088,7 +1088,7 @@ namespace MihomoLauncher.Views
                 var existing = CurrentAssignedProxies();
                 if (!existing.Any(p => p.ProxyName == parsed.ProxyName)) existing.Add(parsed);
                 var rules = BuildVpnRules(vpnApps, _assignment, new List<AppEntry> { entry }, parsed.ProxyName);
-                rules.Insert(0, new RuleDef("PROCESS-NAME", laurPath, parsed.ProxyName));
+                rules.Insert(0, new RuleDef("PROCESS-NAME", launcherProcess, parsed.ProxyName));
                 _mihomo.WriteConfig(MihomoConfigBuilder.Build(_config, existing, rules));
                 if (!await _mihomo.ReloadAsync(ct).ConfigureAwait(true))
                 {
