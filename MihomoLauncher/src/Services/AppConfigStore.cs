@@ -137,7 +137,7 @@ public static class AppConfigStore
             using (var fs = File.OpenRead(ConfigPath))
                 cfg = (AppConfig)ser.Deserialize(fs);
 
-            if (cfg.Version < 12)
+            if (cfg.Version < AppConfig.CurrentVersion)
             {
                 // Старый формат (<=11): запоминаем состояние, переводим «принудительно» в «разрешено».
                 var m = MigrateOrReset(cfg);
@@ -188,7 +188,7 @@ public static class AppConfigStore
         }
         catch { }
 
-        config.Version = 12;
+        config.Version = AppConfig.CurrentVersion;
         var ser = new XmlSerializer(typeof(AppConfig));
         var tmp = ConfigPath + ".tmp";
         using (var fs = File.Create(tmp))

@@ -111,7 +111,7 @@ namespace MihomoLauncher.Services
                 var psi = new ProcessStartInfo
                 {
                     FileName = "schtasks.exe",
-                    Arguments = "/Delete /TN \"MihomoLauncher_mihomo\" /F",
+                    Arguments = "/Delete /TN \"" + MihomoSetup.TaskName + "\" /F",
                     UseShellExecute = elevated,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden

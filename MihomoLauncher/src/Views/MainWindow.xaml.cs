@@ -1097,7 +1097,7 @@ namespace MihomoLauncher.Views
                 }
 
                 bool nodeUp = false;
-                var nodeDeadline = DateTime.UtcNow.AddSeconds(8);
+                var nodeDeadline = DateTime.UtcNow.AddSeconds(NodeUpWaitSeconds);
                 while (DateTime.UtcNow < nodeDeadline && !ct.IsCancellationRequested)
                 {
                     if (await _mihomo.IsNodeUpAsync(parsed.ProxyName, ct).ConfigureAwait(true)) { nodeUp = true; break; }
