@@ -25,7 +25,7 @@ namespace MihomoLauncher.Services
         /// <summary>Порт mixed-inbound (socks+http на 127.0.0.1).</summary>
         public int MixedPort { get; set; } = 7890;
 
-        public System.Collections.Generic.List<VpnSlot> VpnSlots { get; set; } = new System.Collections.Generic.List<VpnSlot>();
+        public List<VpnSlot> VpnSlots { get; set; } = new List<VpnSlot>();
 
         public List<AppEntry> Apps { get; set; } = new List<AppEntry>();
     }

@@ -35,10 +35,10 @@ namespace MihomoLauncher.Services
         {
             try
             {
-                var logDir = System.IO.Path.Combine(opt.InstallRoot ?? "", "DataUser");
-                System.IO.Directory.CreateDirectory(logDir);
-                var line = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + msg + "\r\n";
-                System.IO.File.AppendAllText(System.IO.Path.Combine(logDir, "update.log"),
+                var logDir = Path.Combine(opt.InstallRoot ?? "", "DataUser");
+                Directory.CreateDirectory(logDir);
+                var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + msg + "\r\n";
+                File.AppendAllText(Path.Combine(logDir, "update.log"),
                     line, new System.Text.UTF8Encoding(false));
             }
             catch { }

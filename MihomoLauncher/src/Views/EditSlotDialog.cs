@@ -122,7 +122,7 @@ namespace MihomoLauncher.Views
 
                 /* Удобство: подставляем имя файла, если поле названия ещё пустое. */
                 if (string.IsNullOrWhiteSpace(TxtName.Text))
-                    TxtName.Text = System.IO.Path.GetFileNameWithoutExtension(dlg.FileName);
+                    TxtName.Text = Path.GetFileNameWithoutExtension(dlg.FileName);
             }
         }
 

@@ -1235,7 +1235,7 @@ namespace MihomoLauncher.Views
                     SetUpdateDetail("Скачиваю mihomo " + src.Version + "…");
                     await UpdateService.UpdateMihomoAsync(_config, src.Version, src.ZipUrl, src.Digest,
                         p => SetUpdateDetail("Скачиваю mihomo " + src.Version + "… " + p + "%"), ct).ConfigureAwait(true);
-                    TitleBarMain.Title = MihomoLauncher.Services.VersionInfo.TitleCaption;
+                    TitleBarMain.Title = VersionInfo.TitleCaption;
                 }
 
                 SetUpdateDetail("Настраиваю автозапуск движка…");
@@ -1305,7 +1305,7 @@ namespace MihomoLauncher.Views
                 _config = win.Result;
                 AppConfigStore.Save(_config);
                 _mihomo = new MihomoController(_config);
-                TitleBarMain.Title = MihomoLauncher.Services.VersionInfo.TitleCaption;
+                TitleBarMain.Title = VersionInfo.TitleCaption;
                 if (RoutingSignature(_config) != before)
                 {
                     _workingApps.Clear();
@@ -1442,7 +1442,7 @@ namespace MihomoLauncher.Views
                             await ArmKillSwitchAsync(CancellationToken.None).ConfigureAwait(true);
                     }
                     catch { }
-                    TitleBarMain.Title = MihomoLauncher.Services.VersionInfo.TitleCaption;
+                    TitleBarMain.Title = VersionInfo.TitleCaption;
                 }
 
                 if (_update.GeoUpdate)
@@ -1465,7 +1465,7 @@ namespace MihomoLauncher.Views
                     SetUpdateDetail("Закрываю программу для установки обновления…");
                     SetUpdatePercent(-1);
                     _allowClose = true;
-                    System.Windows.Application.Current.Shutdown();
+                    WpfApplication.Current.Shutdown();
                     return;
                 }
 
